@@ -1,7 +1,5 @@
-/* Windows user32의 저수준 마우스 훅과 전역 핫키를 X11에서 대신하는 대역(stand-in).
- * Mono에서 프로그램이 돌도록 libuser32.so로 빌드되어 ClickTamer.exe 옆에 놓인다. Windows 프로그램의 일부가 아니다.
- * 버튼은 루트 창에서 GrabModeSync로 잡아 훅에 묻고, 버리면 AsyncPointer, 통과면 ReplayPointer.
- * 핫키는 XGrabKey로 잡아 Mono가 읽는 게시 메시지(ClientMessage)로 WM_HOTKEY를 보낸다. */
+/* Windows user32(저수준 마우스 훅, 전역 핫키)를 X11에서 대신하는 대역: Mono에서 프로그램이 돌도록
+ * libuser32.so로 빌드되어 ClickTamer.exe 옆에 놓인다. Windows 프로그램의 일부가 아니다. */
 #include <X11/Xlib.h>
 #include <X11/keysym.h>
 #include <pthread.h>
@@ -10,7 +8,7 @@
 
 typedef struct { int x, y; unsigned mouseData, flags, time; uintptr_t extra; } MSLLHOOKSTRUCT;
 typedef intptr_t (*HOOKPROC)(int, intptr_t, MSLLHOOKSTRUCT *);
-static struct { Window hwnd; int id, code, mods, used; unsigned vk, fs; } keys[16];
+static struct { Window hwnd; long id, lp; int code, mods; } keys[16]; // hwnd 0 = 빈 칸
 static Display *dpy;
 static HOOKPROC proc;
 static int nkeys, running;
@@ -27,12 +25,12 @@ static void event(XEvent *e)
         if (e->type == ButtonPress) XAllowEvents(dpy, r ? AsyncPointer : ReplayPointer, b->time);
     } else if (e->type == KeyPress) {
         for (int i = 0; i < 16; i++)
-            if (keys[i].used && keys[i].code == (int)e->xkey.keycode && keys[i].mods == (int)(e->xkey.state & (ShiftMask | ControlMask | Mod1Mask))) {
+            if (keys[i].hwnd && keys[i].code == (int)e->xkey.keycode && keys[i].mods == (int)(e->xkey.state & (ShiftMask | ControlMask | Mod1Mask))) {
                 XEvent c = { 0 };
                 c.xclient.type = ClientMessage; c.xclient.window = keys[i].hwnd; c.xclient.format = 32;
                 c.xclient.message_type = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
                 c.xclient.data.l[0] = keys[i].hwnd; c.xclient.data.l[1] = 0x0312; c.xclient.data.l[2] = keys[i].id;
-                c.xclient.data.l[3] = (keys[i].vk << 16) | keys[i].fs;
+                c.xclient.data.l[3] = keys[i].lp;
                 XSendEvent(dpy, keys[i].hwnd, False, 0, &c);
             }
     }
@@ -94,10 +92,10 @@ int RegisterHotKey(Window hWnd, int id, unsigned fsModifiers, unsigned vk)
               : vk >= '0' && vk <= '9' ? XK_0 + vk - '0' : vk == 0x13 ? XK_Pause : NoSymbol;
     int i = 0;
     if (ks == NoSymbol || !lock_display()) return 0;
-    while (i < 15 && keys[i].used) i++;
+    while (i < 15 && keys[i].hwnd) i++;
     int code = XKeysymToKeycode(dpy, ks), mods = (fsModifiers & 1 ? Mod1Mask : 0) | (fsModifiers & 2 ? ControlMask : 0) | (fsModifiers & 4 ? ShiftMask : 0);
-    if (!code || keys[i].used) { pthread_mutex_unlock(&mu); return 0; }
-    keys[i].hwnd = hWnd; keys[i].id = id; keys[i].code = code; keys[i].mods = mods; keys[i].vk = vk; keys[i].fs = fsModifiers; keys[i].used = 1;
+    if (!code || keys[i].hwnd) { pthread_mutex_unlock(&mu); return 0; }
+    keys[i].hwnd = hWnd; keys[i].id = id; keys[i].code = code; keys[i].mods = mods; keys[i].lp = vk << 16 | fsModifiers;
     nkeys++;
     XGrabKey(dpy, code, mods, DefaultRootWindow(dpy), False, GrabModeAsync, GrabModeAsync);
     start();
@@ -108,9 +106,9 @@ int UnregisterHotKey(Window hWnd, int id)
 {
     pthread_mutex_lock(&mu);
     for (int i = 0; i < 16; i++)
-        if (keys[i].used && keys[i].hwnd == hWnd && keys[i].id == id) {
+        if (hWnd && keys[i].hwnd == hWnd && keys[i].id == id) {
             XUngrabKey(dpy, keys[i].code, keys[i].mods, DefaultRootWindow(dpy));
-            keys[i].used = 0; nkeys--;
+            keys[i].hwnd = 0; nkeys--;
         }
     pthread_mutex_unlock(&mu);
     if (dpy) XFlush(dpy);
